@@ -1,0 +1,94 @@
+using System.Linq;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+
+/// <summary>The Reto Aritmetico tournament, through the "Aritmetica" scene the Player loads.</summary>
+public class ArithmeticTournamentTests : GameTest
+{
+    private static ArithmeticGameManager Manager => ArithmeticGameManager.Instance;
+
+    private static void PressGui(string label)
+    {
+        Assert.Contains(GUI.LastFrame, e => e.Text == label && e.Kind == "Button");
+        GUI.PressButton(label);
+        // The press acts during the frame's OnGUI; the next frame draws its result.
+        Frames(2);
+    }
+
+    private static void TypeKeys(string answer)
+    {
+        foreach (char c in answer)
+        {
+            // Number row and numpad feed the same answer.
+            InputState.Press(c == '-' ? Key.Minus : (char.IsDigit(c) && c % 2 == 0 ? Key.Numpad0 + (c - '0') : (c == '0' ? Key.Digit0 : Key.Digit1 + (c - '1'))));
+            Frames(1);
+        }
+    }
+
+    [Fact]
+    public void Tournament_AnswersByKeysAndNumpad_EliminationsRoundsAndChampion()
+    {
+        Scenes.Load("Aritmetica", false);
+        Frames(2);
+        ArithmeticGameManager manager = Manager;
+        Assert.NotNull(Camera.main);
+        Assert.InRange(manager.TotalPlayers, 20, 50);
+        Assert.Same(manager.gameObject.transform.root.gameObject, ArithmeticGameBootstrap.Launch().transform.root.gameObject);
+
+        InputState.Press(Key.Enter);
+        Frames(1);
+        Assert.Equal(ArithmeticGameManager.GameState.Countdown, manager.CurrentState);
+        Until(() => manager.CurrentState == ArithmeticGameManager.GameState.Question);
+        Assert.Contains(GUI.LastFrame, e => e.Text == manager.CurrentProblem.expression);
+
+        // An empty answer is not sent; a typed right answer survives.
+        InputState.Press(Key.Enter);
+        Frames(1);
+        Assert.False(manager.LocalHasAnswered);
+        string answer = manager.CurrentProblem.answer.ToString();
+        TypeKeys("7-");
+        InputState.Press(Key.Backspace);
+        Frames(1);
+        Assert.Equal("-", manager.LocalAnswerBuffer);
+        TypeKeys("-" + answer);
+        Assert.Equal(answer, manager.LocalAnswerBuffer);
+        InputState.Press(Key.Enter);
+        Frames(1);
+        Assert.True(manager.LocalAnsweredCorrect);
+
+        // The next question answered wrong on the on-screen numpad eliminates and grows the pot.
+        Until(() => manager.CurrentState == ArithmeticGameManager.GameState.Question && !manager.LocalHasAnswered
+            || manager.CurrentState == ArithmeticGameManager.GameState.RoundResult, 30f);
+        if (manager.CurrentState == ArithmeticGameManager.GameState.Question)
+        {
+            foreach (char c in (manager.CurrentProblem.answer + 1).ToString())
+            {
+                PressGui(c.ToString());
+            }
+            float pot = manager.Pot;
+            PressGui("RESPONDER");
+            Assert.False(manager.LocalIsAlive);
+            Assert.Equal(pot + 0.5f, manager.Pot, 3);
+            Assert.Contains("Tu - respuesta incorrecta", manager.EliminationFeed);
+        }
+
+        Until(() => manager.CurrentState == ArithmeticGameManager.GameState.RoundResult, 300f);
+        Assert.Contains(GUI.LastFrame, e => e.Text == "Ganador de la ronda: " + manager.LastRoundWinner);
+        PressGui("SIGUIENTE RONDA");
+        Assert.Equal(2, manager.CurrentRound);
+        Assert.True(manager.LocalIsAlive);
+        Assert.Equal(manager.TotalPlayers, manager.AliveCount);
+
+        Until(() => manager.CurrentState == ArithmeticGameManager.GameState.RoundResult, 600f);
+        InputState.Press(Key.Enter);
+        Until(() => manager.CurrentState == ArithmeticGameManager.GameState.Finished, 600f);
+        Assert.Contains(GUI.LastFrame, e => e.Text == "CAMPEON: " + manager.ChampionName);
+        Assert.Equal(manager.Participants.Max(p => p.roundWins), manager.Participants.First(p => p.displayName == manager.ChampionName).roundWins);
+
+        PressGui("NUEVO TORNEO");
+        Assert.Equal(ArithmeticGameManager.GameState.Waiting, manager.CurrentState);
+        Assert.Equal(1, manager.CurrentRound);
+        Assert.Equal(5f, manager.Pot);
+    }
+}

@@ -1,0 +1,168 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Threading;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// Runs the game on the engine stand-in the way the Player does, with a fixed frame time, and
+/// starts the backend stand-in or a second Player as processes when a test needs one.
+/// </summary>
+public abstract class GameTest : IDisposable
+{
+    public const float Frame = 1f / 30f;
+    protected readonly List<string> Log = new List<string>();
+    private readonly List<Process> processes = new List<Process>();
+
+    protected GameTest()
+    {
+        Application.logMessageReceived += Record;
+        PlayerLoop.Reset();
+        ServerRoomGate.RoomId = 0;
+        ServerRoomGate.MatchSize = 0;
+        ServerRoomGate.GameId = "semaforo";
+        ServerRoomGate.LocalTicket = string.Empty;
+        ServerRoomGate.LocalUsername = string.Empty;
+        BackendConfig.SetBaseUrl(null);
+        UnityEngine.Random.InitState(7);
+    }
+
+    public virtual void Dispose()
+    {
+        PlayerLoop.Reset();
+        Application.logMessageReceived -= Record;
+        foreach (Process process in processes)
+        {
+            if (!process.HasExited)
+            {
+                process.Kill(true);
+            }
+            process.WaitForExit();
+        }
+    }
+
+    private void Record(string text, string stackTrace, LogType type)
+    {
+        lock (Log)
+        {
+            Log.Add(text);
+        }
+    }
+
+    protected bool Logged(string text)
+    {
+        lock (Log)
+        {
+            return Log.Exists(line => line.Contains(text));
+        }
+    }
+
+    protected static void Frames(int count)
+    {
+        for (int i = 0; i < count; i++)
+        {
+            PlayerLoop.Step(Frame);
+        }
+    }
+
+    protected static void Seconds(float seconds)
+    {
+        Frames(Mathf.CeilToInt(seconds / Frame));
+    }
+
+    /// <summary>Steps frames until the condition holds; fails after maxSeconds of game time.</summary>
+    protected static void Until(Func<bool> condition, float maxSeconds = 30f, bool realTime = false)
+    {
+        for (float t = 0f; t < maxSeconds; t += Frame)
+        {
+            if (condition())
+            {
+                return;
+            }
+            PlayerLoop.Step(Frame);
+            if (realTime)
+            {
+                Thread.Sleep(5);
+            }
+        }
+        Assert.True(condition(), "condition not reached in " + maxSeconds + " s");
+    }
+
+    protected static string RepoPath(string relative)
+    {
+        DirectoryInfo dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "ElReto.sln")))
+        {
+            dir = dir.Parent;
+        }
+        return Path.Combine(dir.FullName, relative);
+    }
+
+    protected static int FreePort()
+    {
+        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    protected Process StartProcess(string dll, string arguments, StringWriter output)
+    {
+        ProcessStartInfo info = new ProcessStartInfo("dotnet", "\"" + dll + "\" " + arguments)
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            UseShellExecute = false
+        };
+        Process process = Process.Start(info);
+        process.OutputDataReceived += (s, e) => { lock (output) { output.WriteLine(e.Data); } };
+        process.ErrorDataReceived += (s, e) => { lock (output) { output.WriteLine(e.Data); } };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        processes.Add(process);
+        return process;
+    }
+
+    /// <summary>Starts the backend stand-in on a free loopback port and points BackendConfig at it.</summary>
+    protected string StartBackend()
+    {
+        string configuration = AppContext.BaseDirectory.Contains("Release") ? "Release" : "Debug";
+        string dll = RepoPath($"stubs/Backend/bin/{configuration}/net10.0/Backend.dll");
+        string url = "http://127.0.0.1:" + FreePort();
+        StartProcess(dll, "--urls " + url, new StringWriter());
+        using (HttpClient client = new HttpClient())
+        {
+            for (int i = 0; i < 200; i++)
+            {
+                try
+                {
+                    client.GetAsync(url + "/api/rooms/1").Wait();
+                    break;
+                }
+                catch (AggregateException)
+                {
+                    Thread.Sleep(50);
+                }
+            }
+        }
+        BackendConfig.SetBaseUrl(url);
+        return url;
+    }
+
+    protected static string Get(string url)
+    {
+        using (HttpClient client = new HttpClient())
+        {
+            return client.GetStringAsync(url).Result;
+        }
+    }
+}
