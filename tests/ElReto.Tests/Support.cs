@@ -89,7 +89,8 @@ public abstract class GameTest : IDisposable
             PlayerLoop.Step(Frame);
             if (realTime)
             {
-                Thread.Sleep(5);
+                // About three game seconds a real second, so other processes keep up.
+                Thread.Sleep(10);
             }
         }
         Assert.True(condition(), "condition not reached in " + maxSeconds + " s");
@@ -132,13 +133,44 @@ public abstract class GameTest : IDisposable
         return process;
     }
 
+    /// <summary>Starts the Player as its own process, with its commands piped in.</summary>
+    protected Process StartPlayer(string arguments, StringWriter output, params string[] commands)
+    {
+        Process player = StartProcess(Path.Combine(AppContext.BaseDirectory, "Player.dll"), arguments, output);
+        foreach (string command in commands)
+        {
+            player.StandardInput.WriteLine(command);
+        }
+        player.StandardInput.Flush();
+        return player;
+    }
+
+    protected static bool Printed(StringWriter output, string text)
+    {
+        lock (output)
+        {
+            return output.ToString().Contains(text);
+        }
+    }
+
+    /// <summary>Waits in real time, without stepping frames, until a process has printed the text.</summary>
+    protected static void WaitForOutput(StringWriter output, string text, float maxSeconds = 60f)
+    {
+        Stopwatch clock = Stopwatch.StartNew();
+        while (!Printed(output, text) && clock.Elapsed.TotalSeconds < maxSeconds)
+        {
+            Thread.Sleep(50);
+        }
+        Assert.True(Printed(output, text), "not printed: " + text + "\n" + output);
+    }
+
     /// <summary>Starts the backend stand-in on a free loopback port and points BackendConfig at it.</summary>
-    protected string StartBackend()
+    protected string StartBackend(StringWriter output = null)
     {
         string configuration = AppContext.BaseDirectory.Contains("Release") ? "Release" : "Debug";
         string dll = RepoPath($"stubs/Backend/bin/{configuration}/net10.0/Backend.dll");
         string url = "http://127.0.0.1:" + FreePort();
-        StartProcess(dll, "--urls " + url, new StringWriter());
+        StartProcess(dll, "--urls " + url, output ?? new StringWriter());
         using (HttpClient client = new HttpClient())
         {
             for (int i = 0; i < 200; i++)
