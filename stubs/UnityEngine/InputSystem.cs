@@ -1,5 +1,5 @@
-// Plain stand-in for Unity's Input System package: a keyboard, mouse and gamepad whose keys,
-// buttons and sticks the host presses and holds through InputState.
+// Plain stand-in for Unity's Input System package: a keyboard whose keys the host presses and holds
+// through InputState, and a mouse and gamepad that stay idle.
 using System;
 using System.Collections.Generic;
 
@@ -30,13 +30,12 @@ namespace UnityEngine.InputSystem
     {
     }
 
+    /// <summary>The host feeds no mouse motion or stick, so these read zero.</summary>
     public class Vector2Control
     {
-        internal Vector2 value;
-
         public Vector2 ReadValue()
         {
-            return value;
+            return Vector2.zero;
         }
     }
 
@@ -117,11 +116,6 @@ namespace UnityEngine.InputSystem
             Keyboard.current[key].pressed = false;
         }
 
-        public static void SetLeftStick(Vector2 value)
-        {
-            Gamepad.current.leftStick.value = value;
-        }
-
         private static void Hold(ButtonControl control, float seconds)
         {
             if (!control.pressed)
@@ -149,7 +143,6 @@ namespace UnityEngine.InputSystem
             {
                 key.pressed = false;
             }
-            Gamepad.current.leftStick.value = Vector2.zero;
         }
     }
 }

@@ -384,9 +384,7 @@ namespace UnityEngine
         public static Color black => new Color(0f, 0f, 0f);
         public static Color red => new Color(1f, 0f, 0f);
         public static Color green => new Color(0f, 1f, 0f);
-        public static Color blue => new Color(0f, 0f, 1f);
         public static Color cyan => new Color(0f, 1f, 1f);
-        public static Color yellow => new Color(1f, 0.92f, 0.016f);
         public static Color gray => new Color(0.5f, 0.5f, 0.5f);
         public static Color clear => new Color(0f, 0f, 0f, 0f);
 
@@ -424,9 +422,6 @@ namespace UnityEngine
             this.height = height;
         }
 
-        public float xMin => x;
-        public float yMin => y;
-        public float xMax => x + width;
         public float yMax => y + height;
     }
 
@@ -458,9 +453,7 @@ namespace UnityEngine
     {
         public static float deltaTime { get; private set; }
         public static float time { get; private set; }
-        public static float unscaledTime => time;
         public static int frameCount { get; private set; }
-        public static float realtimeSinceStartup => time;
 
         internal static void Advance(float delta)
         {
@@ -515,8 +508,6 @@ namespace UnityEngine
 
         /// <summary>Raised for every Debug line, as the engine does.</summary>
         public static event LogCallback logMessageReceived;
-
-        public static bool isPlaying => true;
 
         /// <summary>Ends the player with that exit code at the end of the frame.</summary>
         public static void Quit(int exitCode = 0)

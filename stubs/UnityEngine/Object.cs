@@ -15,8 +15,6 @@ namespace UnityEngine
 
     public class Object
     {
-        private static int nextInstanceId;
-        private readonly int instanceId = ++nextInstanceId;
         private string objectName = string.Empty;
         internal bool isDestroyed;
 
@@ -24,11 +22,6 @@ namespace UnityEngine
         {
             get { return objectName; }
             set { objectName = value; }
-        }
-
-        public int GetInstanceID()
-        {
-            return instanceId;
         }
 
         /// <summary>
@@ -573,14 +566,6 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             return PlayerLoop.StartCoroutine(this, routine);
-        }
-
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null)
-            {
-                routine.stopped = true;
-            }
         }
 
         public void StopAllCoroutines()

@@ -35,7 +35,7 @@ namespace UnityEngine
             return false;
         }
 
-        internal bool WorldBox(out Box box)
+        internal virtual bool WorldBox(out Box box)
         {
             box = default;
             if (isDestroyed || !enabled || isTrigger || owner == null || !owner.activeInHierarchy || !LocalBox(out Vector3 center, out Vector3 size))
@@ -114,11 +114,10 @@ namespace UnityEngine
         public Vector3 center { get; set; }
         public bool isGrounded { get; private set; }
 
-        internal override bool LocalBox(out Vector3 boxCenter, out Vector3 boxSize)
+        internal override bool WorldBox(out Box box)
         {
-            boxCenter = center;
-            boxSize = Vector3.zero;
-            return false;
+            box = Shape();
+            return enabled && !isDestroyed && gameObject.activeInHierarchy;
         }
 
         private Box Shape()
@@ -145,7 +144,7 @@ namespace UnityEngine
             List<Collider> colliders = new List<Collider>();
             foreach (Collider collider in Live())
             {
-                if (collider != this && !collider.transform.IsChildOf(transform) && collider.WorldBoxOrController(out Box box))
+                if (collider != this && !IsUnder(collider.transform) && collider.WorldBox(out Box box))
                 {
                     others.Add(box);
                     colliders.Add(collider);
@@ -211,29 +210,11 @@ namespace UnityEngine
             return flags | (touched.Count > 0 ? CollisionFlags.Sides : CollisionFlags.None);
         }
 
-        internal Box ShapeForOthers()
+        private bool IsUnder(Transform other)
         {
-            return Shape();
-        }
-    }
-
-    internal static class ColliderShapes
-    {
-        internal static bool WorldBoxOrController(this Collider collider, out Box box)
-        {
-            if (collider is CharacterController controller)
+            for (Transform current = other; current != null; current = current.parent)
             {
-                box = controller.ShapeForOthers();
-                return controller.enabled && controller.gameObject.activeInHierarchy;
-            }
-            return collider.WorldBox(out box);
-        }
-
-        internal static bool IsChildOf(this Transform child, Transform parent)
-        {
-            for (Transform current = child; current != null; current = current.parent)
-            {
-                if (current == parent)
+                if (current == transform)
                 {
                     return true;
                 }

@@ -91,4 +91,56 @@ public class ArithmeticTournamentTests : GameTest
         Assert.Equal(1, manager.CurrentRound);
         Assert.Equal(5f, manager.Pot);
     }
+
+    /// <summary>Everyone alive falls on the current question; the given participant has the best statistics.</summary>
+    private static void WipeOutWith(ArithmeticGameManager.Participant best, float bestTime)
+    {
+        foreach (ArithmeticGameManager.Participant p in Manager.Participants.Where(p => p.alive))
+        {
+            p.correctAnswers = 40;
+            p.totalResponseTime = p == best ? bestTime : 99f;
+        }
+        foreach (ArithmeticGameManager.Participant p in Manager.Participants.ToList())
+        {
+            Manager.EliminateParticipant(p, "prueba");
+        }
+        Until(() => Manager.CurrentState == ArithmeticGameManager.GameState.RoundResult
+            || Manager.CurrentState == ArithmeticGameManager.GameState.Finished, 10f);
+    }
+
+    [Fact]
+    public void Wipeout_GoesToTheFastestOfThoseWhoFell_AndTheChampionHasTheMostRoundWins()
+    {
+        Scenes.Load("Aritmetica", false);
+        Frames(2);
+        ArithmeticGameManager manager = Manager;
+        manager.StartCountdown();
+        Until(() => manager.CurrentState == ArithmeticGameManager.GameState.Question);
+
+        // Someone out on the first question, however good, is not in the wipeout of the second.
+        ArithmeticGameManager.Participant early = manager.Participants[1];
+        manager.EliminateParticipant(early, "prueba");
+        early.correctAnswers = 99;
+        foreach (char digit in manager.CurrentProblem.answer.ToString())
+        {
+            manager.AppendDigit(digit - '0');
+        }
+        manager.SubmitLocalAnswer();
+        Until(() => manager.QuestionNumber == 2 && manager.CurrentState == ArithmeticGameManager.GameState.Question);
+        ArithmeticGameManager.Participant[] alive = manager.Participants.Where(p => p.alive).ToArray();
+        WipeOutWith(alive[1], 7f);
+        Assert.Equal(alive[1].displayName, manager.LastRoundWinner);
+
+        manager.StartNextRound();
+        Until(() => manager.CurrentState == ArithmeticGameManager.GameState.Question);
+        WipeOutWith(alive[1], 8f);
+        manager.StartNextRound();
+        Until(() => manager.CurrentState == ArithmeticGameManager.GameState.Question);
+        // The last round's winner has the best statistics, but fewer round wins.
+        WipeOutWith(alive[0], 1f);
+
+        Assert.Equal(ArithmeticGameManager.GameState.Finished, manager.CurrentState);
+        Assert.Equal(alive[0].displayName, manager.LastRoundWinner);
+        Assert.Equal(alive[1].displayName, manager.ChampionName);
+    }
 }
