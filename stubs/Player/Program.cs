@@ -13,8 +13,11 @@ using UnityEngine.UI;
 public static class Program
 {
     private const float FrameSeconds = 1f / 30f;
-    /// <summary>An input command lets a frame run before the next command, so two key taps never share a frame.</summary>
-    private const float InputCommand = 0.001f;
+    /// <summary>
+    /// After an input command two frames run before the next one: the frame that takes the input and
+    /// the frame that draws its result, so two taps never share a frame and a click sees the new screen.
+    /// </summary>
+    private const float InputCommand = FrameSeconds * 1.5f;
 
     public static int Main(string[] args)
     {

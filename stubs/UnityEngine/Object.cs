@@ -58,11 +58,6 @@ namespace UnityEngine
             PlayerLoop.ScheduleDestroy(obj);
         }
 
-        public static void Destroy(Object obj, float delay)
-        {
-            PlayerLoop.ScheduleDestroy(obj);
-        }
-
         public static void DontDestroyOnLoad(Object target)
         {
             GameObject go = target as GameObject ?? (target as Component)?.gameObject;
@@ -151,7 +146,6 @@ namespace UnityEngine
 
         public Transform transform { get; private set; }
         public string tag { get; set; } = "Untagged";
-        public int layer { get; set; }
 
         public GameObject() : this("New Game Object")
         {
@@ -425,7 +419,6 @@ namespace UnityEngine
             GameObject clone = new GameObject(name, transform is RectTransform ? new[] { typeof(RectTransform) } : Type.EmptyTypes);
             clone.activeSelfFlag = false;
             clone.tag = tag;
-            clone.layer = layer;
             clone.transform.CopyFrom(transform);
             clone.transform.SetParent(parent, false);
             map[this] = clone;
@@ -512,11 +505,6 @@ namespace UnityEngine
         public T GetComponent<T>()
         {
             return owner.GetComponent<T>();
-        }
-
-        public Component GetComponent(Type type)
-        {
-            return owner.GetComponent(type);
         }
 
         public T[] GetComponents<T>()
