@@ -67,49 +67,26 @@ namespace UnityEngine
             }
         }
 
-        public static T Instantiate<T>(T original) where T : Object
+        /// <summary>Copies the object with its children and components; the copy wakes if the original was active.</summary>
+        public static GameObject Instantiate(GameObject original)
         {
-            return Instantiate(original, null, false, null, null);
+            return Instantiate(original, null);
         }
 
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
+        public static GameObject Instantiate(GameObject original, Transform parent)
         {
-            return Instantiate(original, parent, false, null, null);
-        }
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            return Instantiate(original, null, true, position, rotation);
-        }
-
-        private static T Instantiate<T>(T original, Transform parent, bool placed, Vector3? position, Quaternion? rotation) where T : Object
-        {
-            if (original == null)
-            {
-                throw new ArgumentException("The Object you want to instantiate is null.");
-            }
-
-            GameObject source = original as GameObject ?? (original as Component)?.gameObject;
-            if (source == null)
-            {
-                return (T)original.MemberwiseClone();
-            }
-
-            GameObject clone = source.CloneHierarchy(parent);
-            clone.name = source.name + "(Clone)";
-            if (placed)
-            {
-                clone.transform.position = position.Value;
-                clone.transform.rotation = rotation.Value;
-            }
+            GameObject clone = original.CloneHierarchy(parent);
             clone.ActivateTree();
+            return clone;
+        }
 
-            if (original is GameObject)
-            {
-                return clone as T;
-            }
-            int index = source.components.IndexOf((Component)(Object)original);
-            return clone.components[index] as T;
+        public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
+        {
+            GameObject clone = original.CloneHierarchy(null);
+            clone.transform.position = position;
+            clone.transform.rotation = rotation;
+            clone.ActivateTree();
+            return clone;
         }
 
         public static T FindFirstObjectByType<T>() where T : Object
@@ -147,10 +124,6 @@ namespace UnityEngine
         public Transform transform { get; private set; }
         public string tag { get; set; } = "Untagged";
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -181,8 +154,6 @@ namespace UnityEngine
                 return parent == null || parent.gameObject.activeInHierarchy;
             }
         }
-
-        public GameObject gameObject => this;
 
         public bool CompareTag(string value)
         {
@@ -404,6 +375,7 @@ namespace UnityEngine
         {
             Dictionary<Object, Object> map = new Dictionary<Object, Object>();
             GameObject clone = CloneShallow(parent, map);
+            clone.name = name + "(Clone)";
             foreach (KeyValuePair<Object, Object> pair in map)
             {
                 if (pair.Key is Component original && !(original is Transform))
@@ -575,7 +547,7 @@ namespace UnityEngine
     public sealed class Coroutine
     {
         internal MonoBehaviour owner;
-        internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
+        internal IEnumerator routine;
         internal object waitingFor;
         internal float resumeAt;
         internal int yieldedFrame;

@@ -239,8 +239,7 @@ namespace UnityEngine
 
         internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
         {
-            Coroutine coroutine = new Coroutine { owner = owner };
-            coroutine.stack.Push(routine);
+            Coroutine coroutine = new Coroutine { owner = owner, routine = routine };
             coroutines.Add(coroutine);
             Advance(coroutine);
             return coroutine;
@@ -278,8 +277,6 @@ namespace UnityEngine
                     return Time.time >= coroutine.resumeAt;
                 case AsyncOperation operation:
                     return operation.isDone;
-                case Coroutine inner:
-                    return inner.done || inner.stopped;
                 default:
                     return Time.frameCount > coroutine.yieldedFrame;
             }
@@ -288,43 +285,27 @@ namespace UnityEngine
         /// <summary>Runs the coroutine to its next yield and records what it waits for.</summary>
         private static void Advance(Coroutine coroutine)
         {
-            while (coroutine.stack.Count > 0)
+            try
             {
-                IEnumerator top = coroutine.stack.Peek();
-                bool more;
-                try
+                if (!coroutine.routine.MoveNext())
                 {
-                    more = top.MoveNext();
-                }
-                catch (Exception exception)
-                {
-                    Debug.LogException(exception);
                     coroutine.done = true;
                     return;
                 }
-
-                if (!more)
-                {
-                    coroutine.stack.Pop();
-                    continue;
-                }
-
-                object current = top.Current;
-                if (current is IEnumerator nested)
-                {
-                    coroutine.stack.Push(nested);
-                    continue;
-                }
-
-                coroutine.waitingFor = current;
-                coroutine.yieldedFrame = Time.frameCount;
-                if (current is WaitForSeconds wait)
-                {
-                    coroutine.resumeAt = Time.time + wait.seconds;
-                }
+            }
+            catch (Exception exception)
+            {
+                Debug.LogException(exception);
+                coroutine.done = true;
                 return;
             }
-            coroutine.done = true;
+
+            coroutine.waitingFor = coroutine.routine.Current;
+            coroutine.yieldedFrame = Time.frameCount;
+            if (coroutine.waitingFor is WaitForSeconds wait)
+            {
+                coroutine.resumeAt = Time.time + wait.seconds;
+            }
         }
 
         private static void Broadcast(string message)
