@@ -8,14 +8,6 @@ public class ArithmeticTournamentTests : GameTest
 {
     private static ArithmeticGameManager Manager => ArithmeticGameManager.Instance;
 
-    private static void PressGui(string label)
-    {
-        Assert.Contains(GUI.LastFrame, e => e.Text == label && e.Kind == "Button");
-        GUI.PressButton(label);
-        // The press acts during the frame's OnGUI; the next frame draws its result.
-        Frames(2);
-    }
-
     private static void TypeKeys(string answer)
     {
         foreach (char c in answer)

@@ -11,18 +11,6 @@ using Xunit;
 /// </summary>
 public class NetworkTests : GameTest
 {
-    private static void PressGui(string label)
-    {
-        Assert.Contains(GUI.LastFrame, e => e.Text == label && e.Kind == "Button");
-        GUI.PressButton(label);
-        Frames(2);
-    }
-
-    private static bool Shows(string text)
-    {
-        return GUI.LastFrame.Any(e => e.Text == text);
-    }
-
     private static int LoadSceneWithPanelPort()
     {
         Scenes.Load("Semaforo", false);
@@ -38,7 +26,7 @@ public class NetworkTests : GameTest
     {
         Scenes.Load("Semaforo", false);
         Frames(2);
-        Assert.True(Shows("Red: Offline"));
+        Assert.True(GuiShows("Red: Offline"));
 
         GUI.TypeInField(1, "0");
         Frames(1);
@@ -56,25 +44,25 @@ public class NetworkTests : GameTest
         Frames(1);
         PressGui("HOST");
         Frames(2);
-        Assert.True(Shows("Red: Host"));
-        Assert.True(Shows("Conectados: 1"));
-        Assert.True(Shows("Estado: Lobby"));
+        Assert.True(GuiShows("Red: Host"));
+        Assert.True(GuiShows("Conectados: 1"));
+        Assert.True(GuiShows("Estado: Lobby"));
         Assert.True(GameManager.Instance.NetworkSessionActive);
         Assert.False(GameManager.Instance.LocalPlayer.gameObject.activeSelf);
 
         PressGui("DETENER RED");
-        Assert.True(Shows("Red: Offline"));
+        Assert.True(GuiShows("Red: Offline"));
         Assert.True(GameManager.Instance.LocalPlayer.gameObject.activeSelf);
         Assert.Null(NetworkMatchManager.Instance);
 
         PressGui("SERVER");
-        Assert.True(Shows("Red: Server dedicado"));
-        Assert.True(Shows("Conectados: 0"));
+        Assert.True(GuiShows("Red: Server dedicado"));
+        Assert.True(GuiShows("Conectados: 0"));
         PressGui("DETENER RED");
 
         // Nobody listens on the port any more: the client gives up and the panel is back offline.
         PressGui("CLIENT");
-        Until(() => Shows("Red: Offline"), 10f, realTime: true);
+        Until(() => GuiShows("Red: Offline"), 10f, realTime: true);
     }
 
     [Fact]
@@ -174,7 +162,7 @@ public class NetworkTests : GameTest
         Assert.Equal("Jugador Host", match.ChampionName.Value.ToString());
         Assert.Equal(5f + 3 * 0.5f, match.PrizePool.Value, 3);
         Frames(1);
-        Assert.True(Shows("CAMPEON: Jugador Host"));
+        Assert.True(GuiShows("CAMPEON: Jugador Host"));
 
         PressGui("NUEVO CAMPEONATO");
         Assert.Equal(ArithmeticNetworkMatch.MatchState.Countdown, match.State.Value);

@@ -7,19 +7,9 @@ using Xunit;
 /// <summary>The portal login against the backend stand-in, and the backend settings.</summary>
 public class PortalTests : GameTest
 {
-    private static bool Shows(string text)
-    {
-        return UnityEngine.Object.FindObjectsByType<Text>(FindObjectsSortMode.None).Any(t => t.text == text);
-    }
-
     private static void Type(string caption, string text)
     {
         UnityEngine.Object.FindObjectsByType<InputField>(FindObjectsSortMode.None).Single(f => f.name == caption + " Box").text = text;
-    }
-
-    private static void Click(string label)
-    {
-        UnityEngine.Object.FindObjectsByType<Button>(FindObjectsSortMode.None).Single(b => b.GetComponentInChildren<Text>().text == label).onClick.Invoke();
     }
 
     [Fact]
@@ -27,28 +17,28 @@ public class PortalTests : GameTest
     {
         StartBackend();
         Scenes.Load("Semaforo", false);
-        Until(() => Shows("Inicia sesion con tu cuenta del portal."), 10f, realTime: true);
+        Until(() => UiShows("Inicia sesion con tu cuenta del portal."), 10f, realTime: true);
 
-        Click("ENTRAR");
-        Assert.True(Shows("Escribe tu usuario y contrasena."));
+        ClickUi("ENTRAR");
+        Assert.True(UiShows("Escribe tu usuario y contrasena."));
 
         Type("Usuario o correo", "ana");
         Type("Contrasena", "equivocada");
-        Click("ENTRAR");
-        Until(() => !Shows("Conectando..."), 10f, realTime: true);
-        Assert.True(Shows("Usuario o contrasena incorrectos."));
+        ClickUi("ENTRAR");
+        Until(() => !UiShows("Conectando..."), 10f, realTime: true);
+        Assert.True(UiShows("Usuario o contrasena incorrectos."));
         Assert.Equal(string.Empty, ServerRoomGate.LocalUsername);
 
         Type("Contrasena", "ana123");
-        Click("ENTRAR");
-        Until(() => !Shows("EL RETO"), 10f, realTime: true);
+        ClickUi("ENTRAR");
+        Until(() => !UiShows("EL RETO"), 10f, realTime: true);
         Assert.Equal("ana", ServerRoomGate.LocalUsername);
 
         // A new start reuses the portal session without asking again.
         ServerRoomGate.LocalUsername = string.Empty;
         Scenes.Load("Semaforo", false);
         Until(() => ServerRoomGate.LocalUsername == "ana", 10f, realTime: true);
-        Assert.False(Shows("EL RETO"));
+        Assert.False(UiShows("EL RETO"));
     }
 
     [Fact]

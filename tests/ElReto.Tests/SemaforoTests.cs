@@ -95,33 +95,6 @@ public class SemaforoTests : GameTest
         Assert.Equal(0, manager.PlayerRoundWins);
     }
 
-    private static Button UiButton(string label)
-    {
-        return Object.FindObjectsByType<Button>(FindObjectsSortMode.None)
-            .FirstOrDefault(b => b.GetComponentInChildren<Text>()?.text == label);
-    }
-
-    private static bool UiShows(string text)
-    {
-        return Object.FindObjectsByType<Text>(FindObjectsSortMode.None).Any(t => t.text == text);
-    }
-
-    private static void ClickUi(string label)
-    {
-        Button button = UiButton(label);
-        Assert.True(button != null, "no button " + label);
-        button.onClick.Invoke();
-        Frames(1);
-    }
-
-    private static void PressGui(string label)
-    {
-        Assert.Contains(GUI.LastFrame, e => e.Text == label && e.Kind.EndsWith("Button"));
-        GUI.PressButton(label);
-        // The press acts during the frame's OnGUI; the next frame draws its result.
-        Frames(2);
-    }
-
     [Fact]
     public void ProductionUi_LoginAvatarCatalogAndRaceHud()
     {

@@ -2,11 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -94,6 +96,38 @@ public abstract class GameTest : IDisposable
             }
         }
         Assert.True(condition(), "condition not reached in " + maxSeconds + " s");
+    }
+
+    /// <summary>Presses an IMGUI button drawn last frame; the press acts in the next frame's OnGUI, the one after draws its result.</summary>
+    protected static void PressGui(string label)
+    {
+        Assert.Contains(GUI.LastFrame, e => e.Text == label && e.Kind.EndsWith("Button"));
+        GUI.PressButton(label);
+        Frames(2);
+    }
+
+    protected static bool GuiShows(string text)
+    {
+        return GUI.LastFrame.Any(e => e.Text == text);
+    }
+
+    protected static Button UiButton(string label)
+    {
+        return UnityEngine.Object.FindObjectsByType<Button>(FindObjectsSortMode.None)
+            .FirstOrDefault(b => b.GetComponentInChildren<Text>()?.text == label);
+    }
+
+    protected static bool UiShows(string text)
+    {
+        return UnityEngine.Object.FindObjectsByType<Text>(FindObjectsSortMode.None).Any(t => t.text == text);
+    }
+
+    protected static void ClickUi(string label)
+    {
+        Button button = UiButton(label);
+        Assert.True(button != null, "no button " + label);
+        button.onClick.Invoke();
+        Frames(1);
     }
 
     protected static string RepoPath(string relative)
