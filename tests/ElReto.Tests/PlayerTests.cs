@@ -11,9 +11,7 @@ public class PlayerTests : GameTest
         StringWriter output = new StringWriter();
         Process player = StartPlayer("Aritmetica", output, "key Enter", "wait 3.5", "key Digit4", "key Numpad2", "screen", "quit");
 
-        Assert.True(player.WaitForExit(60000));
-        player.WaitForExit();
-        Assert.Equal(0, player.ExitCode);
+        Assert.Equal(0, ExitCode(player));
         string screen = output.ToString();
         Assert.Contains("Reto Aritmetico: torneo creado con", screen);
         Assert.Contains("[Label] Ronda 1/3  |  Pregunta 1", screen);

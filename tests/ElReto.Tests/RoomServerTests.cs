@@ -27,16 +27,12 @@ public class RoomServerTests : GameTest
 
         StringWriter missing = new StringWriter();
         Process noRoom = StartPlayer($"Semaforo -server -publicIp 127.0.0.1 -port {port} -backendUrl {url}", missing);
-        Assert.True(noRoom.WaitForExit(60000));
-        noRoom.WaitForExit();
-        Assert.Equal(1, noRoom.ExitCode);
+        Assert.Equal(1, ExitCode(noRoom));
         Assert.True(Printed(missing, "[Servidor] Faltan argumentos"));
 
         StringWriter wrongKey = new StringWriter();
         Process refused = StartPlayer($"Semaforo -server -roomId 1 -publicIp 127.0.0.1 -port {FreePort()} -backendUrl {url} -matchKey otra", wrongKey);
-        Assert.True(refused.WaitForExit(60000));
-        refused.WaitForExit();
-        Assert.Equal(1, refused.ExitCode);
+        Assert.Equal(1, ExitCode(refused));
         Assert.True(Printed(wrongKey, "[Servidor] No se pudo registrar como anfitrion: Llave de servidor invalida."));
     }
 

@@ -179,6 +179,14 @@ public abstract class GameTest : IDisposable
         return player;
     }
 
+    /// <summary>Waits for a process to end, its output read to the last line, and gives its exit code.</summary>
+    protected static int ExitCode(Process process)
+    {
+        Assert.True(process.WaitForExit(60000));
+        process.WaitForExit();
+        return process.ExitCode;
+    }
+
     protected static bool Printed(StringWriter output, string text)
     {
         lock (output)
