@@ -24,8 +24,9 @@ public class ArithmeticNetworkHUD : MonoBehaviour
     /// </summary>
     private string answerBuffer = string.Empty;
     /// <summary>
-    /// Packs round and question as Round * 1000 + QuestionIndex, e.g. round 3, question 7 gives
-    /// 3007; two pairs collide once QuestionIndex reaches 1000.
+    /// The question the buffer belongs to, packed as Round * 1000 + QuestionIndex, e.g. round 3,
+    /// question 7 gives 3007; two pairs collide once QuestionIndex reaches 1000. A new question
+    /// empties the buffer.
     /// </summary>
     private int lastQuestionSubmitted;
 
@@ -47,6 +48,14 @@ public class ArithmeticNetworkHUD : MonoBehaviour
         // reaches the buffer.
         if (Match == null || Match.State.Value != MatchState.Question)
             return;
+
+        // Digits typed and not sent stay with their question; the next one starts empty.
+        int question = Match.Round.Value * 1000 + Match.QuestionIndex.Value;
+        if (question != lastQuestionSubmitted)
+        {
+            answerBuffer = string.Empty;
+            lastQuestionSubmitted = question;
+        }
 
         // Si ya eliminado o ya respondí este turno, ignorar input.
         if (LocalEliminated() || LocalAnswered())

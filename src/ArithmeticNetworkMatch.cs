@@ -290,6 +290,7 @@ public class ArithmeticNetworkMatch : NetworkBehaviour
         {
             Round.Value += 1;
             QuestionIndex.Value = 0;
+            LastRoundWinner.Value = default;
             foreach (var p in AllPlayers()) p.ServerReviveForRound();
             SetPhase(MatchState.Countdown, config.countdownDuration);
         }

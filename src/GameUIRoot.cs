@@ -126,6 +126,10 @@ public class GameUIRoot : MonoBehaviour
         startButton.gameObject.SetActive(state == GameManager.GameState.Waiting);
         nextRoundButton.gameObject.SetActive(state == GameManager.GameState.RoundResult);
         newChampionshipButton.gameObject.SetActive(state == GameManager.GameState.Finished);
+        if (state != GameManager.GameState.AvatarSelection)
+        {
+            loginScreen.Hide();
+        }
     }
 
     private void HandleRoundCompleted(int round, string winner)

@@ -214,8 +214,8 @@ public class MultiplayerSessionManager : MonoBehaviour
         var manager = NetworkManager.Singleton;
         bool listening = manager != null && manager.IsListening;
         float width = 272f;
-        // The panel grows while listening to fit the session and match rows.
-        float height = listening ? 320f : 246f;
+        // The panel grows while listening to fit the session and match rows, and the final ranking.
+        float height = listening ? 320f + GetRankingLines(NetworkMatchManager.Instance).Length * 22f : 246f;
         Rect panel = new Rect(Screen.width - width - 24f, 18f, width, height);
 
         GUI.Box(panel, GUIContent.none, panelStyle);
@@ -334,6 +334,11 @@ public class MultiplayerSessionManager : MonoBehaviour
             case NetworkMatchManager.MatchState.Finished:
                 GUI.Label(new Rect(x, y, w, 24f), $"Campeon: {match.ChampionName.Value}", labelStyle);
                 y += 26f;
+                foreach (string line in GetRankingLines(match))
+                {
+                    GUI.Label(new Rect(x, y, w, 22f), line, labelStyle);
+                    y += 22f;
+                }
                 DrawFinishedControls(manager, match, x, ref y, w);
                 break;
         }
@@ -379,6 +384,20 @@ public class MultiplayerSessionManager : MonoBehaviour
             }
             y += 38f;
         }
+    }
+
+    /// <summary>
+    /// The final ranking the server sent, one line per player, shown under the champion only while
+    /// the match is Finished.
+    /// </summary>
+    private string[] GetRankingLines(NetworkMatchManager match)
+    {
+        if (match == null || match.CurrentMatchState.Value != NetworkMatchManager.MatchState.Finished)
+        {
+            return new string[0];
+        }
+
+        return match.ClientFinalRankingText.Split(new[] { '\r', '\n' }, System.StringSplitOptions.RemoveEmptyEntries);
     }
 
     private string GetModeText(NetworkManager manager)

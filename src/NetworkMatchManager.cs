@@ -256,6 +256,8 @@ public class NetworkMatchManager : NetworkBehaviour
     private void ServerStartCountdown()
     {
         roundEnding = false;
+        // Cleared so that the next round's winner is always a change, even the same name again.
+        LastRoundWinnerName.Value = default;
 
         for (int i = 0; i < NetworkRunner.All.Count; i++)
         {

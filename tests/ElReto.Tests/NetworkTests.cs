@@ -1,5 +1,8 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -19,6 +22,55 @@ public class NetworkTests : GameTest
         GUI.TypeInField(1, port.ToString());
         Frames(1);
         return port;
+    }
+
+    private static string Answer(ArithmeticNetworkMatch match)
+    {
+        return ArithmeticProblemGenerator.Generate(match.MatchSeed.Value, match.Round.Value, match.QuestionIndex.Value).answer.ToString();
+    }
+
+    /// <summary>The host types the right answer on the numpad and sends it.</summary>
+    private static void HostAnswersRight(ArithmeticNetworkMatch match)
+    {
+        foreach (char digit in Answer(match))
+        {
+            InputState.Press(Key.Numpad0 + (digit - '0'));
+            Frames(1);
+        }
+        InputState.Press(Key.Enter);
+        Frames(1);
+        Assert.True(ArithmeticNetworkPlayer.Local.HasAnswered.Value);
+    }
+
+    /// <summary>
+    /// Has the client Player run the commands while this process steps no frames, so no phase
+    /// times out meanwhile, and gives the lines of the screen it prints after them.
+    /// </summary>
+    private static string[] ClientRuns(Process client, StringWriter output, params string[] commands)
+    {
+        const string end = "\n------------------";
+        int screens = Regex.Matches(Text(output), end).Count;
+        foreach (string command in new[] { "wait 0.3" }.Concat(commands).Append("screen"))
+        {
+            client.StandardInput.WriteLine(command);
+        }
+        client.StandardInput.Flush();
+        Stopwatch clock = Stopwatch.StartNew();
+        while (Regex.Matches(Text(output), end).Count == screens && clock.Elapsed.TotalSeconds < 30)
+        {
+            Thread.Sleep(50);
+        }
+        string text = Text(output);
+        Assert.True(Regex.Matches(text, end).Count > screens, "no screen printed\n" + text);
+        return text.Substring(text.LastIndexOf("---- pantalla ----")).Split('\n');
+    }
+
+    private static string Text(StringWriter output)
+    {
+        lock (output)
+        {
+            return output.ToString();
+        }
     }
 
     [Fact]
@@ -102,8 +154,11 @@ public class NetworkTests : GameTest
         Assert.Equal(0, hostRunner.State.Faults.Value);
         Assert.Equal(3, hostRunner.State.RoundWins.Value);
         Assert.Equal("Jugador Host", match.ChampionName.Value.ToString());
-        Assert.StartsWith("1. Jugador Host - 3 rondas - 300%", match.ClientFinalRankingText);
-        Until(() => Printed(client, "Campeon: Jugador Host"), 30f, realTime: true);
+        Frames(1);
+        // Both panels list the ranking under the champion.
+        Assert.True(GuiShows("1. Jugador Host - 3 rondas - 300%"));
+        Assert.Contains(GUI.LastFrame, e => e.Text.StartsWith("2. Jugador 1 - 0 rondas - "));
+        Until(() => Printed(client, "Campeon: Jugador Host\n[Label] 1. Jugador Host - 3 rondas - 300%\n[Label] 2. Jugador 1 - 0 rondas - "), 30f, realTime: true);
 
         PressGui("NUEVO CAMPEONATO");
         Until(() => match.CurrentMatchState.Value == NetworkMatchManager.MatchState.Countdown, 10f, realTime: true);
@@ -129,30 +184,45 @@ public class NetworkTests : GameTest
         Assert.True(Logged("[Aritmetica] Se necesitan al menos 2 jugadores."));
         Assert.Equal(ArithmeticNetworkMatch.MatchState.Lobby, match.State.Value);
 
-        // The client answers 99999, never right, at every question.
-        string[] wrongAnswers = Enumerable.Repeat(new[] { "key Digit9", "key Digit9", "key Digit9", "key Digit9", "key Digit9", "key Enter", "wait 0.3" }, 300).SelectMany(c => c).ToArray();
-        StartPlayer("Semaforo", new StringWriter(), new[] { $"type 1 {port}", "click CLIENT" }.Concat(wrongAnswers).ToArray());
+        StringWriter clientOutput = new StringWriter();
+        Process clientPlayer = StartPlayer("Semaforo", clientOutput, $"type 1 {port}", "click CLIENT");
         Until(() => match.State.Value == ArithmeticNetworkMatch.MatchState.Countdown, 60f, realTime: true);
         ArithmeticNetworkPlayer client = Object.FindObjectsByType<ArithmeticNetworkPlayer>(FindObjectsSortMode.None).Single(p => p.OwnerClientId != 0);
+        string[] wrongAnswer = { "key Digit9", "key Digit9", "key Digit9", "key Digit9", "key Digit9", "key Enter" };
+        // The room gate posts a round_win on each change to a winner's name.
+        int roundWinChanges = 0;
+        match.LastRoundWinner.OnValueChanged += (previous, current) => roundWinChanges += current.ToString().Length > 0 ? 1 : 0;
 
         for (int round = 1; round <= 3; round++)
         {
             Until(() => match.State.Value == ArithmeticNetworkMatch.MatchState.Question, 30f, realTime: true);
             Assert.Equal(round, match.Round.Value);
             Assert.False(client.IsEliminated.Value);
-            ArithmeticProblem problem = ArithmeticProblemGenerator.Generate(match.MatchSeed.Value, match.Round.Value, match.QuestionIndex.Value);
-            foreach (char digit in problem.answer.ToString())
+            if (round == 1)
             {
-                InputState.Press(Key.Numpad0 + (digit - '0'));
-                Frames(1);
+                // Round 1: the client types 12, sends nothing and runs out of time.
+                Assert.Contains("[Label] 12", ClientRuns(clientPlayer, clientOutput, "key Digit1", "key Digit2"));
             }
-            InputState.Press(Key.Enter);
-            Frames(1);
-            Assert.True(ArithmeticNetworkPlayer.Local.HasAnswered.Value);
+            else if (round == 2)
+            {
+                // Round 2 starts with an empty answer, and the client's right answer keeps it alive.
+                Assert.Contains("[Label] _", ClientRuns(clientPlayer, clientOutput));
+                ClientRuns(clientPlayer, clientOutput, Answer(match).Select(digit => "key Digit" + digit).Append("key Enter").ToArray());
+                HostAnswersRight(match);
+                Until(() => match.State.Value == ArithmeticNetworkMatch.MatchState.QuestionResult, 30f, realTime: true);
+                Assert.False(client.IsEliminated.Value);
+                Until(() => match.State.Value == ArithmeticNetworkMatch.MatchState.Question, 30f, realTime: true);
+                ClientRuns(clientPlayer, clientOutput, wrongAnswer);
+            }
+            else
+            {
+                ClientRuns(clientPlayer, clientOutput, wrongAnswer);
+            }
+            HostAnswersRight(match);
 
             Until(() => match.State.Value == ArithmeticNetworkMatch.MatchState.QuestionResult, 30f, realTime: true);
             Assert.True(client.IsEliminated.Value);
-            Assert.Contains("R" + round + ": Jugador 1 eliminado (fallo).", match.ClientEventLog);
+            Assert.Contains("R" + round + ": Jugador 1 eliminado (" + (round == 1 ? "tiempo agotado" : "fallo") + ").", match.ClientEventLog);
             Until(() => match.State.Value == ArithmeticNetworkMatch.MatchState.RoundResult
                 || match.State.Value == ArithmeticNetworkMatch.MatchState.Finished, 10f, realTime: true);
             Assert.Equal("Jugador Host", match.LastRoundWinner.Value.ToString());
@@ -160,6 +230,7 @@ public class NetworkTests : GameTest
 
         Until(() => match.State.Value == ArithmeticNetworkMatch.MatchState.Finished, 10f, realTime: true);
         Assert.Equal("Jugador Host", match.ChampionName.Value.ToString());
+        Assert.Equal(3, roundWinChanges);
         Assert.Equal(5f + 3 * 0.5f, match.PrizePool.Value, 3);
         Frames(1);
         Assert.True(GuiShows("CAMPEON: Jugador Host"));

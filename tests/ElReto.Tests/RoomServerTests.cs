@@ -76,7 +76,8 @@ public class RoomServerTests : GameTest
         Assert.Equal("ana", match.ChampionName.Value.ToString());
         Until(() => Logged("[Gate] Sala #1 liquidada: 20 diamantes para ana."), 10f, realTime: true);
         Assert.Contains("\"status\":\"finished\"", Get(url + "/api/rooms/1"));
-        Until(() => Printed(backend, "eventos guardados"), 30f, realTime: true);
+        // The log holds ana's and beto's connections, a round_win for each of ana's three rounds and the champion.
+        Until(() => Printed(backend, "(6 en total)"), 30f, realTime: true);
 
         // The prize reached ana's wallet.
         using (HttpClient portal = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }))

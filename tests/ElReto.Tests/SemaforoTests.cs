@@ -135,6 +135,19 @@ public class SemaforoTests : GameTest
         ClickUi("NUEVO CAMPEONATO");
         Assert.Equal(GameManager.GameState.AvatarSelection, manager.CurrentState);
         Assert.NotNull(UiButton("Mago"));
+
+        // From a new start, Enter, Enter, Enter choose the avatar and start the round: the login is put away.
+        manager = LoadSemaforo(legacyUi: false);
+        Until(() => UiShows("Inicia sesion con tu cuenta del portal."), 10f, realTime: true);
+        for (int i = 0; i < 3; i++)
+        {
+            InputState.Press(Key.Enter);
+            Frames(1);
+        }
+        Assert.Equal(GameManager.GameState.Countdown, manager.CurrentState);
+        Assert.False(UiShows("EL RETO"));
+        Assert.Null(UiButton("ENTRAR"));
+        Assert.Null(UiButton("VOLVER"));
     }
 
     [Fact]
