@@ -105,7 +105,6 @@ public class ArithmeticNetworkHUD : MonoBehaviour
         // The buffer is cleared only after the RPC is sent; the server's HasAnswered then hides
         // the keypad, and until it arrives the player can type and send again.
         ArithmeticNetworkPlayer.Local.SubmitAnswerServerRpc(value);
-        lastQuestionSubmitted = Match.Round.Value * 1000 + Match.QuestionIndex.Value;
         answerBuffer = string.Empty;
     }
 
