@@ -65,14 +65,6 @@ public class NetworkTests : GameTest
         return text.Substring(text.LastIndexOf("---- pantalla ----")).Split('\n');
     }
 
-    private static string Text(StringWriter output)
-    {
-        lock (output)
-        {
-            return output.ToString();
-        }
-    }
-
     [Fact]
     public void Panel_PortGameToggleHostServerClientAndStop()
     {

@@ -187,12 +187,18 @@ public abstract class GameTest : IDisposable
         return process.ExitCode;
     }
 
-    protected static bool Printed(StringWriter output, string text)
+    /// <summary>All a process has printed so far.</summary>
+    protected static string Text(StringWriter output)
     {
         lock (output)
         {
-            return output.ToString().Contains(text);
+            return output.ToString();
         }
+    }
+
+    protected static bool Printed(StringWriter output, string text)
+    {
+        return Text(output).Contains(text);
     }
 
     /// <summary>Waits in real time, without stepping frames, until a process has printed the text.</summary>
