@@ -16,6 +16,7 @@ public static class Program
     /// <summary>
     /// After an input command two frames run before the next one: the frame that takes the input and
     /// the frame that draws its result, so two taps never share a frame and a click sees the new screen.
+    /// The first command waits as long, for the scene's first screen.
     /// </summary>
     private const float InputCommand = FrameSeconds * 1.5f;
 
@@ -45,7 +46,7 @@ public static class Program
 
         Stopwatch clock = Stopwatch.StartNew();
         double lastFrame = 0.0;
-        double commandsResumeAt = 0.0;
+        double commandsResumeAt = InputCommand;
         while (PlayerLoop.QuitCode == null)
         {
             double now = clock.Elapsed.TotalSeconds;
