@@ -55,8 +55,8 @@ public static class BackendConfig
                     return args[i + 1];
                 }
             }
-            // Returned only when neither source supplies a value.
-            return "dev-match-key-local";
+            // Without either source there is no key, and the backend refuses the host's calls.
+            return null;
         }
     }
 }

@@ -11,6 +11,7 @@ public class GameEnvironmentBuilder : MonoBehaviour
     public bool rebuildOnStart = true;
 
     Transform root;
+    readonly System.Collections.Generic.List<Material> materials = new System.Collections.Generic.List<Material>();
 
     /// <summary>
     /// When no config is assigned in the inspector, it falls back to the GameManager's config. If
@@ -30,8 +31,8 @@ public class GameEnvironmentBuilder : MonoBehaviour
         if (config == null) return;
 
         // Destroy is deferred to the end of the frame, so the old arena still exists while the new
-        // one is built. Both share the name "Generated Arena", and the next Find by name may hit
-        // either one.
+        // one is built. Both share the name "Generated Arena", so every child of that name is
+        // cleared.
         ClearPreviousEnvironment();
         // Every primitive, text and light helper parents to this root, so it must be set before
         // any Create call below.
@@ -396,8 +397,13 @@ public class GameEnvironmentBuilder : MonoBehaviour
 
     void ClearPreviousEnvironment()
     {
-        Transform previous = transform.Find("Generated Arena");
-        if (previous != null) Destroy(previous.gameObject);
+        foreach (Transform previous in transform)
+        {
+            if (previous.name == "Generated Arena") Destroy(previous.gameObject);
+        }
+        // The materials of the old arena go with it.
+        foreach (Material material in materials) Destroy(material);
+        materials.Clear();
     }
 
     GameObject CreateCube(string name, Vector3 position, Vector3 scale, Material material)
@@ -479,6 +485,7 @@ public class GameEnvironmentBuilder : MonoBehaviour
         Material mat = new Material(shader);
         mat.name = name;
         mat.color = color;
+        materials.Add(mat);
         return mat;
     }
 

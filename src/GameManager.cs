@@ -468,12 +468,12 @@ public class GameManager : MonoBehaviour
 
     /// <summary>
     /// Picks the non-eliminated contestant with the highest progress. An eliminated or missing
-    /// local player starts at -1 so any active rival beats it; with excludePlayer and no active
-    /// rival the leader stays empty and "Semaforo" is returned.
+    /// local player starts unnamed at -1 so any active rival beats it; with no active rival the
+    /// leader stays empty and "Semaforo" is returned.
     /// </summary>
     private string GetLeaderName(bool excludePlayer = false)
     {
-        string leader = excludePlayer ? string.Empty : "Jugador Local";
+        string leader = excludePlayer || localPlayer == null || localPlayer.IsEliminated() ? string.Empty : "Jugador Local";
         float bestProgress = excludePlayer || localPlayer == null || localPlayer.IsEliminated() ? -1f : localPlayer.GetProgress();
 
         foreach (AICompetitorController competitor in competitors)
@@ -522,10 +522,9 @@ public class GameManager : MonoBehaviour
         localPlayer?.ResetPlayer();
 
         // The rival array is replaced on every round reset, while competitorRoundWins keeps its
-        // old length; AwardRound and GetChampionName bound both lengths for that reason. Order
-        // from FindObjectsByType is unsorted, so an index may not map to the same rival across
-        // queries.
-        competitors = FindObjectsByType<AICompetitorController>(FindObjectsSortMode.None);
+        // old length; AwardRound and GetChampionName bound both lengths for that reason. Sorted by
+        // instance id, so an index maps to the same rival across queries.
+        competitors = FindObjectsByType<AICompetitorController>(FindObjectsSortMode.InstanceID);
         foreach (AICompetitorController competitor in competitors)
         {
             competitor.ResetCompetitor();
@@ -1101,7 +1100,7 @@ public class GameManager : MonoBehaviour
     {
         if (FindFirstObjectByType<AICompetitorController>() != null)
         {
-            competitors = FindObjectsByType<AICompetitorController>(FindObjectsSortMode.None);
+            competitors = FindObjectsByType<AICompetitorController>(FindObjectsSortMode.InstanceID);
             // Win counters are only reallocated when the rival count changes, so existing tallies
             // survive a same-size re-query.
             if (competitorRoundWins.Length != competitors.Length)

@@ -27,6 +27,7 @@ public class ServerRoomGate : MonoBehaviour
     private readonly Dictionary<ulong, string> usernameByClient = new Dictionary<ulong, string>();
     private readonly List<MatchEventItemDto> pendingEvents = new List<MatchEventItemDto>();
     private float eventFlushTimer;
+    private int pendingApprovals;
     private bool startReported;
     private bool finishReported;
     private bool matchHooked;
@@ -187,10 +188,10 @@ public class ServerRoomGate : MonoBehaviour
     {
         response.CreatePlayerObject = false;
 
-        // Counts clients already connected; clients still pending verification are not included,
-        // so several pending joins can together exceed maxPlayers.
+        // Counts clients already connected and those still pending verification, so several
+        // pending joins cannot together exceed maxPlayers.
         int connected = NetworkManager.Singleton.ConnectedClientsIds.Count;
-        if (connected >= maxPlayers)
+        if (connected + pendingApprovals >= maxPlayers)
         {
             response.Approved = false;
             response.Reason = "Sala llena";
@@ -217,9 +218,11 @@ public class ServerRoomGate : MonoBehaviour
         // Pending holds the client in approval until the verify callback sets Pending back to
         // false; every path through the callback must clear it or the connection hangs.
         response.Pending = true;
+        pendingApprovals++;
         ulong clientId = request.ClientNetworkId;
         ElRetoApiClient.EnsureExists().VerifyTicket(RoomId, payload.ticket, (result, error) =>
         {
+            pendingApprovals--;
             if (error != null || result == null || !result.valid)
             {
                 response.Approved = false;

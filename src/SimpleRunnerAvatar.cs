@@ -23,6 +23,7 @@ public class SimpleRunnerAvatar : MonoBehaviour
     public float modelYRotation = 0f;
 
     private GameObject modelInstance;
+    private readonly System.Collections.Generic.List<Material> modelMaterials = new System.Collections.Generic.List<Material>();
     private Animation modelLegacyAnim;
     private float modelClipLength;
     private bool modelMode;
@@ -87,6 +88,13 @@ public class SimpleRunnerAvatar : MonoBehaviour
         if (avatarRoot == null)
         {
             Build();
+        }
+
+        // A knocked-out avatar is put back together first, so its scattered pieces are never
+        // taken as the new theme's base poses.
+        if (isDisassembled)
+        {
+            ResetAvatar();
         }
 
         // The real model takes precedence, and the capsule avatar is still built first so it
@@ -447,9 +455,15 @@ public class SimpleRunnerAvatar : MonoBehaviour
     {
         EnsureAccessoriesRoot();
         // The children are removed from the end so the indices stay valid. Destroy is deferred
-        // until the end of the frame, so the old children are still enumerable then.
+        // until the end of the frame, so the old children are still enumerable then. Each one's
+        // own material goes with it.
         for (int i = accessoriesRoot.childCount - 1; i >= 0; i--)
         {
+            Renderer accessoryRenderer = accessoriesRoot.GetChild(i).GetComponent<Renderer>();
+            if (accessoryRenderer != null)
+            {
+                Destroy(accessoryRenderer.sharedMaterial);
+            }
             Destroy(accessoriesRoot.GetChild(i).gameObject);
         }
 
@@ -1194,6 +1208,7 @@ public class SimpleRunnerAvatar : MonoBehaviour
                 }
 
                 newMats[i] = mat;
+                modelMaterials.Add(mat);
             }
 
             renderer.sharedMaterials = newMats;
@@ -1206,6 +1221,12 @@ public class SimpleRunnerAvatar : MonoBehaviour
         {
             Destroy(modelInstance);
         }
+        // The materials FixModelMaterials made for this model go with it.
+        foreach (Material material in modelMaterials)
+        {
+            Destroy(material);
+        }
+        modelMaterials.Clear();
         // The fields are cleared at once because Destroy is deferred, and the stale references
         // would otherwise look live for the rest of the frame.
         modelInstance = null;

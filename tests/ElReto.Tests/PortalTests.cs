@@ -49,7 +49,7 @@ public class PortalTests : GameTest
         BackendConfig.SetBaseUrl("  ");
         Assert.Equal("https://www.game-backend.example", BackendConfig.BaseUrl);
 
-        Assert.Equal("dev-match-key-local", BackendConfig.MatchServerKey);
+        Assert.Null(BackendConfig.MatchServerKey);
         Environment.SetEnvironmentVariable("ELRETO_MATCH_KEY", "llave-de-prueba");
         try
         {

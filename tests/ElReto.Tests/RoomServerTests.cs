@@ -18,7 +18,7 @@ public class RoomServerTests : GameTest
         string url = StartBackend();
         int port = FreePort();
         StringWriter server = new StringWriter();
-        StartPlayer($"Semaforo -server -ROOMID 2 -roomId 9 -publicIp 127.0.0.1 -port {port} -backendUrl {url}/", server);
+        StartPlayer($"Semaforo -server -ROOMID 2 -roomId 9 -publicIp 127.0.0.1 -port {port} -backendUrl {url}/ -matchKey dev-match-key-local", server);
 
         WaitForOutput(server, $"[Servidor] LISTO: sala #2 (aritmetica) esperando 2 jugadores en 127.0.0.1:{port}.");
         string room = Get(url + "/api/rooms/2");
@@ -41,6 +41,7 @@ public class RoomServerTests : GameTest
     {
         StringWriter backend = new StringWriter();
         string url = StartBackend(backend);
+        System.Environment.SetEnvironmentVariable("ELRETO_MATCH_KEY", "dev-match-key-local");
         ServerRoomGate.RoomId = 1;
         ServerRoomGate.MatchSize = 2;
         Scenes.Load("Semaforo", false);

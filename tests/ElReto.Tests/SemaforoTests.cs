@@ -70,6 +70,11 @@ public class SemaforoTests : GameTest
         Assert.Equal(GameManager.GameState.RoundResult, manager.CurrentState);
         Assert.StartsWith("Rival", manager.LastRoundWinner);
         Assert.True(Light.IsRed());
+        // A new theme while knocked out puts the scattered pieces back in place.
+        Transform foot = manager.LocalPlayer.transform.Find("Runner Avatar/Right Foot");
+        Assert.NotEqual(new Vector3(0.18f, 0.12f, 0.12f), foot.localPosition);
+        manager.LocalPlayer.GetComponent<SimpleRunnerAvatar>().SetTheme(RunnerAvatarTheme.Samurai);
+        Assert.Equal(new Vector3(0.18f, 0.12f, 0.12f), foot.localPosition);
 
         // Round 2: running straight down the middle meets the first sweeper.
         InputState.Press(Key.Enter);

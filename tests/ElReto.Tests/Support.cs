@@ -40,6 +40,7 @@ public abstract class GameTest : IDisposable
     {
         PlayerLoop.Reset();
         Application.logMessageReceived -= Record;
+        Environment.SetEnvironmentVariable("ELRETO_MATCH_KEY", null);
         foreach (Process process in processes)
         {
             if (!process.HasExited)

@@ -104,7 +104,7 @@ namespace ElReto.Backend
                     request.SetRequestHeader("Content-Type", "application/json");
                 }
                 request.downloadHandler = new DownloadHandlerBuffer();
-                if (withMatchKey)
+                if (withMatchKey && BackendConfig.MatchServerKey != null)
                 {
                     request.SetRequestHeader(MatchKeyHeader, BackendConfig.MatchServerKey);
                 }
