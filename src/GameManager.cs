@@ -473,8 +473,9 @@ public class GameManager : MonoBehaviour
     /// </summary>
     private string GetLeaderName(bool excludePlayer = false)
     {
-        string leader = excludePlayer || localPlayer == null || localPlayer.IsEliminated() ? string.Empty : "Jugador Local";
-        float bestProgress = excludePlayer || localPlayer == null || localPlayer.IsEliminated() ? -1f : localPlayer.GetProgress();
+        bool playerOut = excludePlayer || localPlayer == null || localPlayer.IsEliminated();
+        string leader = playerOut ? string.Empty : "Jugador Local";
+        float bestProgress = playerOut ? -1f : localPlayer.GetProgress();
 
         foreach (AICompetitorController competitor in competitors)
         {

@@ -104,9 +104,10 @@ namespace ElReto.Backend
                     request.SetRequestHeader("Content-Type", "application/json");
                 }
                 request.downloadHandler = new DownloadHandlerBuffer();
-                if (withMatchKey && BackendConfig.MatchServerKey != null)
+                string matchKey = withMatchKey ? BackendConfig.MatchServerKey : null;
+                if (matchKey != null)
                 {
-                    request.SetRequestHeader(MatchKeyHeader, BackendConfig.MatchServerKey);
+                    request.SetRequestHeader(MatchKeyHeader, matchKey);
                 }
 
                 yield return request.SendWebRequest();
