@@ -28,7 +28,7 @@ public class ArithmeticNetworkHUD : MonoBehaviour
     /// question 7 gives 3007; two pairs collide once QuestionIndex reaches 1000. A new question
     /// empties the buffer.
     /// </summary>
-    private int lastQuestionSubmitted;
+    private int bufferQuestionKey;
 
     private GUIStyle bigStyle, labelStyle, buttonStyle, panelStyle;
 
@@ -51,10 +51,10 @@ public class ArithmeticNetworkHUD : MonoBehaviour
 
         // Digits typed and not sent stay with their question; the next one starts empty.
         int question = Match.Round.Value * 1000 + Match.QuestionIndex.Value;
-        if (question != lastQuestionSubmitted)
+        if (question != bufferQuestionKey)
         {
             answerBuffer = string.Empty;
-            lastQuestionSubmitted = question;
+            bufferQuestionKey = question;
         }
 
         // Si ya eliminado o ya respondí este turno, ignorar input.
@@ -221,17 +221,17 @@ public class ArithmeticNetworkHUD : MonoBehaviour
 
         // Teclado numérico en pantalla: 3 filas x 3 + fila de 0, backspace, OK.
         var rows = new[] { "789", "456", "123" };
-        // gapX is one key plus a 10 px gap: 96 + 10 = 106, so three columns are 3 * 106 - 10 = 308
-        // px wide, centred on the screen.
-        float keySize = 96f, gapX = keySize + 10f;
-        float panelW = gapX * 3 - 10f;
+        // keyStep is one key plus a 10 px gap: 96 + 10 = 106, so three columns are 3 * 106 - 10 =
+        // 308 px wide, centred on the screen.
+        float keySize = 96f, keyStep = keySize + 10f;
+        float panelW = keyStep * 3 - 10f;
         float startX = w * 0.5f - panelW * 0.5f;
         float startY = h * 0.42f + 84f;
         for (int r = 0; r < rows.Length; r++)
         {
             for (int col = 0; col < 3; col++)
             {
-                var rect = new Rect(startX + col * gapX, startY + r * gapX, keySize, keySize);
+                var rect = new Rect(startX + col * keyStep, startY + r * keyStep, keySize, keySize);
                 if (GUI.Button(rect, rows[r][col].ToString(), buttonStyle))
                 {
                     if (answerBuffer.Length < 9) answerBuffer += rows[r][col];
@@ -240,10 +240,10 @@ public class ArithmeticNetworkHUD : MonoBehaviour
         }
         // The fourth row uses the same column spacing, putting 0, backspace and OK under 7, 8 and
         // 9.
-        var last0 = new Rect(startX, startY + 3 * gapX, keySize, keySize);
-        var backBtn = new Rect(startX + gapX, startY + 3 * gapX, keySize, keySize);
-        var okBtn = new Rect(startX + gapX * 2, startY + 3 * gapX, keySize, keySize);
-        if (GUI.Button(last0, "0", buttonStyle)) { if (answerBuffer.Length < 9) answerBuffer += "0"; }
+        var zeroBtn = new Rect(startX, startY + 3 * keyStep, keySize, keySize);
+        var backBtn = new Rect(startX + keyStep, startY + 3 * keyStep, keySize, keySize);
+        var okBtn = new Rect(startX + keyStep * 2, startY + 3 * keyStep, keySize, keySize);
+        if (GUI.Button(zeroBtn, "0", buttonStyle)) { if (answerBuffer.Length < 9) answerBuffer += "0"; }
         if (GUI.Button(backBtn, "<", buttonStyle) && answerBuffer.Length > 0)
             answerBuffer = answerBuffer.Substring(0, answerBuffer.Length - 1);
         if (GUI.Button(okBtn, "OK", buttonStyle)) SubmitAnswer();

@@ -91,8 +91,8 @@ public class AvatarSelectionScreen : MonoBehaviour
         selectedLabel = UIFactory.CreateText(catalogRoot.transform, "Seleccionado", string.Empty, 32, UITheme.Gold, TextAnchor.MiddleCenter, true, true);
         UIFactory.SetAnchor(selectedLabel.transform as RectTransform, new Vector2(0f, 1f), new Vector2(1f, 1f), new Vector2(0.5f, 1f), new Vector2(-64f, 52f), new Vector2(0f, -116f));
 
-        Text hidden = UIFactory.CreateText(catalogRoot.transform, "Ayuda", "Toca un avatar para verlo en grande. Luego confirma para entrar al estadio.", 26, UITheme.TextDim, TextAnchor.MiddleCenter, true, true);
-        UIFactory.SetAnchor(hidden.transform as RectTransform, new Vector2(0f, 1f), new Vector2(1f, 1f), new Vector2(0.5f, 1f), new Vector2(-80f, 48f), new Vector2(0f, -168f));
+        Text hint = UIFactory.CreateText(catalogRoot.transform, "Ayuda", "Toca un avatar para verlo en grande. Luego confirma para entrar al estadio.", 26, UITheme.TextDim, TextAnchor.MiddleCenter, true, true);
+        UIFactory.SetAnchor(hint.transform as RectTransform, new Vector2(0f, 1f), new Vector2(1f, 1f), new Vector2(0.5f, 1f), new Vector2(-80f, 48f), new Vector2(0f, -168f));
 
         // Scroll: grilla por categoría, se desliza con el dedo
         BuildScrollableGrid();

@@ -19,7 +19,7 @@ public class EvilTrafficLightSkin : MonoBehaviour
     private Material amberOff;
     private Material greenOn;
     private Material greenOff;
-    private Material eyeOn;
+    private Material eyeDim;
     private Material mouthMat;
 
     public void Build()
@@ -43,8 +43,8 @@ public class EvilTrafficLightSkin : MonoBehaviour
         amberLens = CreateSphere("Amber Eye Lens", new Vector3(0f, 0.68f, -0.39f), new Vector3(0.34f, 0.34f, 0.18f), amberOff).GetComponent<Renderer>();
         greenLens = CreateSphere("Green Eye Lens", new Vector3(0.48f, 0.68f, -0.38f), new Vector3(0.36f, 0.36f, 0.18f), greenOff).GetComponent<Renderer>();
 
-        leftEye = CreateSphere("Evil Eye L", new Vector3(-0.26f, 1.03f, -0.40f), new Vector3(0.16f, 0.10f, 0.06f), eyeOn).GetComponent<Renderer>();
-        rightEye = CreateSphere("Evil Eye R", new Vector3(0.26f, 1.03f, -0.40f), new Vector3(0.16f, 0.10f, 0.06f), eyeOn).GetComponent<Renderer>();
+        leftEye = CreateSphere("Evil Eye L", new Vector3(-0.26f, 1.03f, -0.40f), new Vector3(0.16f, 0.10f, 0.06f), eyeDim).GetComponent<Renderer>();
+        rightEye = CreateSphere("Evil Eye R", new Vector3(0.26f, 1.03f, -0.40f), new Vector3(0.16f, 0.10f, 0.06f), eyeDim).GetComponent<Renderer>();
         mouth = CreateCube("Angry Mouth", new Vector3(0f, 0.18f, -0.42f), new Vector3(0.75f, 0.12f, 0.05f), mouthMat).GetComponent<Renderer>();
 
         GameObject brow1 = CreateCube("Left Brow", new Vector3(-0.27f, 1.18f, -0.43f), new Vector3(0.42f, 0.08f, 0.06f), mouthMat);
@@ -76,8 +76,8 @@ public class EvilTrafficLightSkin : MonoBehaviour
 
         // The eyes and mouth copy the lit color for red or amber and return to their idle
         // materials on green.
-        leftEye.material = red ? redOn : amber ? amberOn : eyeOn;
-        rightEye.material = red ? redOn : amber ? amberOn : eyeOn;
+        leftEye.material = red ? redOn : amber ? amberOn : eyeDim;
+        rightEye.material = red ? redOn : amber ? amberOn : eyeDim;
         mouth.material = red ? redOn : amber ? amberOn : mouthMat;
     }
 
@@ -101,7 +101,7 @@ public class EvilTrafficLightSkin : MonoBehaviour
         amberOff = CreateMaterial("Evil Amber Off", new Color(0.23f, 0.12f, 0.01f));
         greenOn = CreateMaterial("Evil Green On", new Color(0.05f, 1f, 0.18f));
         greenOff = CreateMaterial("Evil Green Off", new Color(0.02f, 0.18f, 0.04f));
-        eyeOn = CreateMaterial("Evil Eye Dim", new Color(0.92f, 0.92f, 0.78f));
+        eyeDim = CreateMaterial("Evil Eye Dim", new Color(0.92f, 0.92f, 0.78f));
         mouthMat = CreateMaterial("Evil Mouth", new Color(0.02f, 0.02f, 0.025f));
     }
 

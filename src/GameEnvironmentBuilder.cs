@@ -121,13 +121,13 @@ public class GameEnvironmentBuilder : MonoBehaviour
     /// </summary>
     void CreateCompetitionBackdrop(float length, float width, Material darkMat, Material screenMat, Material bannerRedMat, Material bannerGoldMat, Material cyanMat, Material dollMat, Material dollHeadMat)
     {
-        Material poleBlue = CreateMaterial("Crowd Blue", new Color(0.08f, 0.35f, 0.85f));
-        Material poleRose = CreateMaterial("Crowd Pink", new Color(0.85f, 0.12f, 0.55f));
-        Material poleGreen = CreateMaterial("Crowd Green", new Color(0.06f, 0.65f, 0.38f));
-        Material poleWhite = CreateMaterial("Crowd White", new Color(0.86f, 0.86f, 0.80f));
+        Material crowdBlue = CreateMaterial("Crowd Blue", new Color(0.08f, 0.35f, 0.85f));
+        Material crowdPink = CreateMaterial("Crowd Pink", new Color(0.85f, 0.12f, 0.55f));
+        Material crowdGreen = CreateMaterial("Crowd Green", new Color(0.06f, 0.65f, 0.38f));
+        Material crowdWhite = CreateMaterial("Crowd White", new Color(0.86f, 0.86f, 0.80f));
 
-        CreateGrandstand("Left Grandstand", -width * 0.5f - 4.6f, length, -1f, darkMat, poleBlue, poleRose, poleGreen, poleWhite);
-        CreateGrandstand("Right Grandstand", width * 0.5f + 4.6f, length, 1f, darkMat, poleBlue, poleRose, poleGreen, poleWhite);
+        CreateGrandstand("Left Grandstand", -width * 0.5f - 4.6f, length, -1f, darkMat, crowdBlue, crowdPink, crowdGreen, crowdWhite);
+        CreateGrandstand("Right Grandstand", width * 0.5f + 4.6f, length, 1f, darkMat, crowdBlue, crowdPink, crowdGreen, crowdWhite);
 
         CreateCube("Finish Video Wall", new Vector3(0f, 5.0f, length + 4.9f), new Vector3(9.8f, 3.4f, 0.18f), screenMat);
         // The glow panel is 0.12 nearer the track than the video wall so it shows in front of it.

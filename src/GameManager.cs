@@ -930,15 +930,15 @@ public class GameManager : MonoBehaviour
             avatarShowcaseRoot.SetActive(false);
         }
 
-        Camera cameraTarget = Camera.main;
-        if (cameraTarget == null)
+        Camera mainCamera = Camera.main;
+        if (mainCamera == null)
         {
             return;
         }
 
         if (orbitCamera == null)
         {
-            orbitCamera = cameraTarget.GetComponent<OrbitCameraController>();
+            orbitCamera = mainCamera.GetComponent<OrbitCameraController>();
         }
 
         if (orbitCamera != null)
@@ -946,23 +946,23 @@ public class GameManager : MonoBehaviour
             orbitCamera.enabled = false;
         }
 
-        cameraTarget.clearFlags = CameraClearFlags.SolidColor;
-        cameraTarget.backgroundColor = Color.black;
+        mainCamera.clearFlags = CameraClearFlags.SolidColor;
+        mainCamera.backgroundColor = Color.black;
 
         if (avatarDetailOpen)
         {
-            cameraTarget.transform.position = new Vector3(0f, 2.05f, -135.5f);
+            mainCamera.transform.position = new Vector3(0f, 2.05f, -135.5f);
             Vector3 detailLookTarget = new Vector3(0f, 1.05f, -128f);
-            cameraTarget.transform.rotation = Quaternion.LookRotation(detailLookTarget - cameraTarget.transform.position, Vector3.up);
-            cameraTarget.fieldOfView = 32f;
+            mainCamera.transform.rotation = Quaternion.LookRotation(detailLookTarget - mainCamera.transform.position, Vector3.up);
+            mainCamera.fieldOfView = 32f;
             selectionCameraActive = true;
         }
         else
         {
-            cameraTarget.transform.position = new Vector3(0f, 2.0f, -135f);
+            mainCamera.transform.position = new Vector3(0f, 2.0f, -135f);
             Vector3 lookTarget = new Vector3(0f, 1.05f, -128f);
-            cameraTarget.transform.rotation = Quaternion.LookRotation(lookTarget - cameraTarget.transform.position, Vector3.up);
-            cameraTarget.fieldOfView = 40f;
+            mainCamera.transform.rotation = Quaternion.LookRotation(lookTarget - mainCamera.transform.position, Vector3.up);
+            mainCamera.fieldOfView = 40f;
             selectionCameraActive = true;
         }
     }
@@ -988,16 +988,16 @@ public class GameManager : MonoBehaviour
             avatarShowcaseRoot.SetActive(false);
         }
 
-        Camera cameraTarget = Camera.main;
-        if (cameraTarget != null)
+        Camera mainCamera = Camera.main;
+        if (mainCamera != null)
         {
-            cameraTarget.fieldOfView = 66f;
-            cameraTarget.clearFlags = CameraClearFlags.Skybox;
+            mainCamera.fieldOfView = 66f;
+            mainCamera.clearFlags = CameraClearFlags.Skybox;
         }
 
-        if (orbitCamera == null && cameraTarget != null)
+        if (orbitCamera == null && mainCamera != null)
         {
-            orbitCamera = cameraTarget.GetComponent<OrbitCameraController>();
+            orbitCamera = mainCamera.GetComponent<OrbitCameraController>();
         }
 
         if (orbitCamera != null)

@@ -135,12 +135,12 @@ public class LegacyPrototypeUI : MonoBehaviour
     {
         // Outside Playing the clock shows the full configured round length, so before a round it
         // reads as the time available rather than a stale value.
-        float elapsed = manager.CurrentState == GameManager.GameState.Playing
+        float remaining = manager.CurrentState == GameManager.GameState.Playing
             ? manager.RoundTimeRemaining
             : manager.config.roundDuration;
         // Clamped at zero so a slightly negative remaining time never shows a minus sign; e.g.
         // 125.2 s rounds up to 126 and shows 02:06.
-        int totalSeconds = Mathf.Max(0, Mathf.CeilToInt(elapsed));
+        int totalSeconds = Mathf.Max(0, Mathf.CeilToInt(remaining));
         int minutes = totalSeconds / 60;
         int seconds = totalSeconds % 60;
         GUI.Label(new Rect(width - 300f, 176f, 260f, 42f), "Tiempo " + minutes.ToString("00") + ":" + seconds.ToString("00"), statusStyle);
@@ -415,7 +415,7 @@ public class LegacyPrototypeUI : MonoBehaviour
 
         // Full darkness at 1.1 s or more remaining, then fades linearly; e.g. 0.55 s left gives
         // 0.41 alpha.
-        float alpha = Mathf.Clamp01(manager.TeleportFlashRemaining / 1.1f);
+        float alpha = Mathf.Clamp01(manager.TeleportFlashRemaining / GameManager.TeleportFlashDuration);
         Color previousColor = GUI.color;
         GUI.color = new Color(0f, 0f, 0f, Mathf.Lerp(0f, 0.82f, alpha));
         GUI.Box(new Rect(0f, 0f, width, height), string.Empty);

@@ -22,7 +22,7 @@ public class NetworkEliminationService : NetworkBehaviour
         public ulong ClientId;
         public string DisplayName;
         public int RoundWins;
-        public float BestProgressTotal;
+        public float ProgressTotal;
     }
 
     public static NetworkEliminationService Instance { get; private set; }
@@ -129,7 +129,7 @@ public class NetworkEliminationService : NetworkBehaviour
                 ClientId = id,
                 DisplayName = GetDisplayName(id),
                 RoundWins = GetRoundWins(id),
-                BestProgressTotal = progress
+                ProgressTotal = progress
             });
         }
 
@@ -139,7 +139,7 @@ public class NetworkEliminationService : NetworkBehaviour
         {
             int byWins = b.RoundWins.CompareTo(a.RoundWins);
             if (byWins != 0) return byWins;
-            return b.BestProgressTotal.CompareTo(a.BestProgressTotal);
+            return b.ProgressTotal.CompareTo(a.ProgressTotal);
         });
 
         return ranking;

@@ -350,7 +350,7 @@ public class NetworkMatchManager : NetworkBehaviour
         for (int i = 0; i < all.Count && i < 5; i++)
         {
             // The progress total is shown rounded to a whole number with a percent sign.
-            text.AppendLine((i + 1) + ". " + all[i].DisplayName + " - " + all[i].RoundWins + " rondas - " + all[i].BestProgressTotal.ToString("F0") + "%");
+            text.AppendLine((i + 1) + ". " + all[i].DisplayName + " - " + all[i].RoundWins + " rondas - " + all[i].ProgressTotal.ToString("F0") + "%");
         }
 
         BroadcastFinalRankingClientRpc(text.ToString());

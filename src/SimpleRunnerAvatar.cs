@@ -1159,10 +1159,10 @@ public class SimpleRunnerAvatar : MonoBehaviour
 
         if (baseTex == null)
         {
-            Renderer[] allMods = root.GetComponentsInChildren<Renderer>(true);
-            for (int m = 0; m < allMods.Length; m++)
+            Renderer[] modelRenderers = root.GetComponentsInChildren<Renderer>(true);
+            for (int m = 0; m < modelRenderers.Length; m++)
             {
-                Material src = allMods[m].sharedMaterial;
+                Material src = modelRenderers[m].sharedMaterial;
                 if (src == null)
                 {
                     continue;

@@ -67,7 +67,7 @@ public class NetworkRuleTests : GameTest
         Assert.Equal(new ulong[] { 2, 1, 3 }, service.ServerComputeRanking().Select(r => r.ClientId));
         Assert.True(service.ServerTryGetChampion(out NetworkEliminationService.RankingEntry champion));
         Assert.Equal("beto", champion.DisplayName);
-        Assert.Equal(100f, champion.BestProgressTotal);
+        Assert.Equal(100f, champion.ProgressTotal);
         Assert.Single(service.ServerEliminations);
         Assert.Equal("Jugador 9", service.GetDisplayName(9));
 
