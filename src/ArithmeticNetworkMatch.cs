@@ -275,8 +275,7 @@ public class ArithmeticNetworkMatch : NetworkBehaviour
 
     private void ServerAdvanceAfterRound()
     {
-        int maxRounds = config.maxRounds;
-        if (Round.Value >= maxRounds)
+        if (Round.Value >= config.maxRounds)
         {
             ServerFinishChampionship();
         }

@@ -186,8 +186,6 @@ public class AvatarSelectionScreen : MonoBehaviour
 
         foreach (RunnerAvatarTheme avatarTheme in category.Themes)
         {
-            // Copy for the click lambda so each card keeps its own theme.
-            RunnerAvatarTheme captured = avatarTheme;
             // During Awake manager is still null, so the label comes from the instance, or from
             // the enum name if there is none.
             string shortLabel = manager != null
@@ -200,7 +198,7 @@ public class AvatarSelectionScreen : MonoBehaviour
                 shortLabel,
                 UITheme.CardNormal,
                 28,
-                () => OnCardPressed(captured));
+                () => OnCardPressed(avatarTheme));
 
             // One entry per theme; a theme listed in two categories keeps only the last card, so
             // the earlier card is never highlighted.

@@ -135,14 +135,12 @@ public class MultiplayerSessionManager : MonoBehaviour
         var managerObject = new GameObject("NetworkManager");
         var manager = managerObject.AddComponent<NetworkManager>();
         transport = managerObject.AddComponent<UnityTransport>();
-        var networkConfig = new NetworkConfig
+        manager.NetworkConfig = new NetworkConfig
         {
             NetworkTransport = transport,
             EnableSceneManagement = false,
             ConnectionApproval = true,
         };
-
-        manager.NetworkConfig = networkConfig;
         manager.ConnectionApprovalCallback = HandleConnectionApproval;
         DontDestroyOnLoad(managerObject);
     }

@@ -310,17 +310,16 @@ public class ServerRoomGate : MonoBehaviour
         NetworkMatchManager ringMatch = NetworkMatchManager.Instance;
         if (ringMatch != null)
         {
-            NetworkMatchManager match = ringMatch;
-            match.CurrentMatchState.OnValueChanged += HandleMatchStateChanged;
-            match.ChampionName.OnValueChanged += HandleChampionChanged;
+            ringMatch.CurrentMatchState.OnValueChanged += HandleMatchStateChanged;
+            ringMatch.ChampionName.OnValueChanged += HandleChampionChanged;
             // Empty names are skipped because the networked value is also set to empty, which
             // would otherwise log a winner with no name.
-            match.LastRoundWinnerName.OnValueChanged += (previous, current) =>
+            ringMatch.LastRoundWinnerName.OnValueChanged += (previous, current) =>
             {
                 string winner = current.ToString();
                 if (!string.IsNullOrEmpty(winner))
                 {
-                    ReportEvent(winner, "round_win", match.CurrentRound.Value, null);
+                    ReportEvent(winner, "round_win", ringMatch.CurrentRound.Value, null);
                 }
             };
             matchHooked = true;
@@ -330,15 +329,14 @@ public class ServerRoomGate : MonoBehaviour
         ArithmeticNetworkMatch arithmeticMatch = ArithmeticNetworkMatch.Instance;
         if (arithmeticMatch != null)
         {
-            ArithmeticNetworkMatch match = arithmeticMatch;
-            match.State.OnValueChanged += HandleArithmeticStateChanged;
-            match.ChampionName.OnValueChanged += HandleChampionChanged;
-            match.LastRoundWinner.OnValueChanged += (previous, current) =>
+            arithmeticMatch.State.OnValueChanged += HandleArithmeticStateChanged;
+            arithmeticMatch.ChampionName.OnValueChanged += HandleChampionChanged;
+            arithmeticMatch.LastRoundWinner.OnValueChanged += (previous, current) =>
             {
                 string winner = current.ToString();
                 if (!string.IsNullOrEmpty(winner))
                 {
-                    ReportEvent(winner, "round_win", match.Round.Value, null);
+                    ReportEvent(winner, "round_win", arithmeticMatch.Round.Value, null);
                 }
             };
             matchHooked = true;
